@@ -148,7 +148,20 @@ namespace Cytenia.Data
         private XmlReader ExecuteXmlReader(SqlCommand command, SqlConnection connection, SqlTransaction transaction, CommandType commandType, string commandText, SqlParameter[] commandParameters)
         {
             PrepareCommand(command, connection, transaction, commandType, commandText, commandParameters);
-            return command.ExecuteXmlReader();
+            // The XML is copied while the connection is open: the public overload commits and
+            // closes the connection before the caller reads the returned reader.
+            StringBuilder xml = new StringBuilder();
+            using (XmlReader reader = command.ExecuteXmlReader())
+            {
+                reader.Read();
+                while (!reader.EOF)
+                {
+                    xml.Append(reader.ReadOuterXml());
+                }
+            }
+            XmlReaderSettings settings = new XmlReaderSettings();
+            settings.ConformanceLevel = ConformanceLevel.Fragment;
+            return XmlReader.Create(new System.IO.StringReader(xml.ToString()), settings);
         }
         
         private string mConnection;
@@ -547,7 +560,7 @@ namespace Cytenia.Data
 
         /// <summary>
         /// This follows the same connection and transaction pattern as ExecuteNonQuery, but returns
-        /// the XmlReader produced by SqlCommand.ExecuteXmlReader.
+        /// an XmlReader over a copy of the XML that SqlCommand.ExecuteXmlReader produced.
         /// </summary>
         public XmlReader ExecuteXmlReader(string commandText, string transName, CommandType commandType, SqlParameter[] commandParameters)
         {
@@ -617,13 +630,13 @@ namespace Cytenia.Data
         /// table, then inserts the message and the SQL text. It uses its own connection, so it does
         /// not take part in any transaction held by SqlHelper.
         /// </summary>
-        public void SaveErrorHint(string message, string connectionString, string commandText)
+        public static void SaveErrorHint(string message, string connectionString, string commandText)
         {
             StringBuilder cmdBuilder = new StringBuilder();
             SqlConnection con = null;
             SqlCommand cmd = null;
 
-            cmdBuilder.Append("if not exists (select * from dbo.sysobjects where id = object_id(N''dbo.sys_cytenia_log'') and OBJECTPROPERTY(id, N''IsUserTable'') = 1)");
+            cmdBuilder.Append("if not exists (select * from dbo.sysobjects where id = object_id(N'dbo.sys_cytenia_log') and OBJECTPROPERTY(id, N'IsUserTable') = 1)");
             cmdBuilder.Append("begin ");
             cmdBuilder.Append("CREATE TABLE sys_cytenia_log ( ");
             // The identity key and the getdate() default on logdate mean the insert only supplies
@@ -636,9 +649,7 @@ namespace Cytenia.Data
             cmdBuilder.Append(" logdate datetime  NULL  default(getdate())"); 
             cmdBuilder.Append(" )");
             cmdBuilder.Append(" end ");
-            cmdBuilder.Append(" go ");
             cmdBuilder.Append(" insert into sys_cytenia_log (logmessage,logsql) select @logmessage,@logsql");
-            cmdBuilder.Append(" go ");
             try
             {
                 con = new SqlConnection(connectionString);
