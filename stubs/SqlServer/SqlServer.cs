@@ -388,12 +388,12 @@ namespace SqlServer
             {
                 body = "";
                 foreach (Param p in ps) vars[p.Name] = p.Value;
+                Register((string)vars["@dbname"], (string)vars["@filename1"]);
                 using (SqliteConnection c = Open((string)vars["@filename1"]))
                 {
                     Sql(c, "UPDATE sysfiles SET filename = @p0 WHERE fileid = 1", vars["@filename1"]);
                     Sql(c, "UPDATE sysfiles SET filename = @p0 WHERE fileid = 2", vars["@filename2"]);
                 }
-                Register((string)vars["@dbname"], (string)vars["@filename1"]);
             }
             else
             {
