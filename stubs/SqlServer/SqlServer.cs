@@ -18,7 +18,7 @@ namespace SqlServer
 {
     public class Program
     {
-        internal static string DataDir, Login, Password;
+        internal static string DataDir, Master, Login, Password;
 
         public static void Main(string[] args)
         {
@@ -34,14 +34,14 @@ namespace SqlServer
             Login = args[2];
             Password = args[3];
             Directory.CreateDirectory(DataDir);
-            string master = Path.Combine(DataDir, "master.mdf");
-            if (!File.Exists(master))
+            Master = Path.Combine(DataDir, "master.mdf");
+            if (!File.Exists(Master))
             {
-                Session.NewDatabase(master, "master", Path.Combine(DataDir, "master_log.ldf"));
-                using (SqliteConnection cn = Session.Open(master))
+                Session.NewDatabase(Master, "master", Path.Combine(DataDir, "master_log.ldf"));
+                using (SqliteConnection cn = Session.Open(Master))
                 {
                     Session.Sql(cn, "CREATE TABLE sysdatabases (name nvarchar(128), filename nvarchar(260))");
-                    Session.Sql(cn, "INSERT INTO sysdatabases VALUES ('master', @p0)", master);
+                    Session.Sql(cn, "INSERT INTO sysdatabases VALUES ('master', @p0)", Master);
                 }
             }
             TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
@@ -129,7 +129,7 @@ namespace SqlServer
 
         static string DatabaseFile(string name)
         {
-            using (SqliteConnection m = Open(Path.Combine(Program.DataDir, "master.mdf")))
+            using (SqliteConnection m = Open(Program.Master))
                 return Sql(m, "SELECT filename FROM sysdatabases WHERE name = @p0 COLLATE NOCASE", name) as string;
         }
 
@@ -137,7 +137,7 @@ namespace SqlServer
         {
             if (DatabaseFile(name) != null)
                 throw new SqlError(1801, "Database '" + name + "' already exists. Choose a different database name.");
-            using (SqliteConnection m = Open(Path.Combine(Program.DataDir, "master.mdf")))
+            using (SqliteConnection m = Open(Program.Master))
                 Sql(m, "INSERT INTO sysdatabases VALUES (@p0, @p1)", name, file);
         }
 
@@ -705,7 +705,7 @@ namespace SqlServer
                 using (SqliteConnection c = Open(file))
                 using (SqliteDataReader r = new SqliteCommand("SELECT filename FROM sysfiles", c).ExecuteReader())
                     while (r.Read()) files.Add(r.GetString(0));
-                using (SqliteConnection c = Open(Path.Combine(Program.DataDir, "master.mdf")))
+                using (SqliteConnection c = Open(Program.Master))
                     Sql(c, "DELETE FROM sysdatabases WHERE name = @p0 COLLATE NOCASE", name);
                 foreach (string f in files) File.Delete(f);
                 Done(1, 0, 0);
