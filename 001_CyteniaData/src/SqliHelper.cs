@@ -74,6 +74,7 @@ namespace Cytenia.Data
             // GetValue returns null when the value name is absent. The cast throws if the stored
             // value is not a string.
             mConnection = (string)registrykey.GetValue(RegDataBaseKey);
+            registrykey.Close();
         }
 
         // 通过SQL命令生成 SqlCommand的实例
@@ -257,7 +258,8 @@ namespace Cytenia.Data
             }
             catch (Exception e)
             {
-                transaction.Rollback(transName);
+                if (transaction != null)
+                    transaction.Rollback(transName);
                 throw new ArgumentException(e.Message);
             }
             finally
@@ -334,7 +336,7 @@ namespace Cytenia.Data
             }
             catch (Exception e)
             {
-                if (transName != null)
+                if (transaction != null)
                     transaction.Rollback(transName);
                 throw new ArgumentException(e.Message);
             }
@@ -412,7 +414,7 @@ namespace Cytenia.Data
             }
             catch (Exception e)
             {
-                if (transName != null)
+                if (transaction != null)
                     transaction.Rollback(transName);
                 throw new ArgumentException(e.Message);
             }
@@ -498,7 +500,7 @@ namespace Cytenia.Data
             }
             catch (Exception e)
             {
-                if (transName != null)
+                if (transaction != null)
                     transaction.Rollback(transName);
 
                 throw new ArgumentException(e.Message);
@@ -585,7 +587,7 @@ namespace Cytenia.Data
             }
             catch (Exception e)
             {
-                if (transName != null)
+                if (transaction != null)
                     transaction.Rollback(transName);
                 throw new ArgumentException(e.Message);
             }

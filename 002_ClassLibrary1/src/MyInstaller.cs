@@ -80,13 +80,14 @@ namespace ClassLibrary1
             }
             catch
             {
-                System.Windows.Forms.MessageBox.Show(
+                if (System.Windows.Forms.MessageBox.Show(
                                      "Web.config 配置错误！",
                                       "安装提示",
                                       System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                       System.Windows.Forms.MessageBoxIcon.Hand,
                                       System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                      );
+                                      ) == System.Windows.Forms.DialogResult.Abort)
+                    throw new InstallException("Web.config 配置错误！");
             }
         }
 
@@ -99,8 +100,15 @@ namespace ClassLibrary1
                 string servicePath = "IIS://" + this.iis + "/W3SVC/1/ROOT";
                 DirectoryEntry parentEntry = new DirectoryEntry(servicePath);
                 // Any existing virtual directory with the same name is removed first, so
-                // installing again replaces it instead of failing on a duplicate.
-                DirectoryEntry childEntry = parentEntry.Children.Find(virtualdir, parentEntry.SchemaClassName);
+                // installing again replaces it instead of failing on a duplicate. Find throws, rather
+                // than returning null, when there is none yet.
+                DirectoryEntry childEntry = null;
+                try
+                {
+                    childEntry = parentEntry.Children.Find(virtualdir, parentEntry.SchemaClassName);
+                }
+                catch (System.Runtime.InteropServices.COMException)
+                { }
                 if (childEntry != null)
                 {
                     parentEntry.Children.Remove(childEntry);
@@ -123,13 +131,14 @@ namespace ClassLibrary1
             }
             catch
             {
-                System.Windows.Forms.MessageBox.Show(
+                if (System.Windows.Forms.MessageBox.Show(
                                      "虚拟目录创建失败！",
                                       "Error",
                                       System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                       System.Windows.Forms.MessageBoxIcon.Hand,
                                       System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                      );
+                                      ) == System.Windows.Forms.DialogResult.Abort)
+                    throw new InstallException("虚拟目录创建失败！");
             }
         }
 
@@ -139,8 +148,8 @@ namespace ClassLibrary1
 
             try
             {
-                // If any parameter is missing, ToString throws here. The message is shown, but
-                // installation still continues with the fields set so far.
+                // If any parameter is missing, ToString throws here. The message is shown, and
+                // unless the user picks Abort installation continues with the fields set so far.
                 this.physicaldir = Context.Parameters["targetdir"].ToString();
                 this.virtualdir = Context.Parameters["virdir"].ToString();
                 this.dbname = Context.Parameters["dbname"].ToString();
@@ -156,13 +165,14 @@ namespace ClassLibrary1
             }
             catch
             {
-                System.Windows.Forms.MessageBox.Show(
+                if (System.Windows.Forms.MessageBox.Show(
                                      "安装过程中出错！",
                                       "安装提示",
                                       System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                       System.Windows.Forms.MessageBoxIcon.Hand,
                                       System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                      );
+                                      ) == System.Windows.Forms.DialogResult.Abort)
+                    throw new InstallException("安装过程中出错！");
             }
             this.CreateVirtualDir();
             // Order matters here: WriteWebConfig creates the connection that RestoreDB uses, and
@@ -202,18 +212,23 @@ namespace ClassLibrary1
                          + QuoteLiteral(DBName) + "') DROP DATABASE " + QuoteName(DBName));
 
                     ExecuteSql("master", this.MSQL);
+                    re = true;
                 }
-                re = true;
+            }
+            catch (InstallException)
+            {
+                throw;
             }
             catch
             {
-                System.Windows.Forms.MessageBox.Show(
+                if (System.Windows.Forms.MessageBox.Show(
                                      "数据库恢复出错！",
                                       "安装提示",
                                       System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                       System.Windows.Forms.MessageBoxIcon.Hand,
                                       System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                      );
+                                      ) == System.Windows.Forms.DialogResult.Abort)
+                    throw new InstallException("数据库恢复出错！");
             }
             finally
             {
@@ -245,7 +260,7 @@ namespace ClassLibrary1
         /// <summary>
         /// Runs a statement on oConn in the given database and always closes the connection
         /// afterwards. If the connection cannot open, the statement is skipped without an
-        /// exception.
+        /// exception, unless the user picks Abort.
         /// </summary>
         private void ExecuteSql(string DataBaseName, string sqlstring)
         {
@@ -309,13 +324,14 @@ namespace ClassLibrary1
                             }
                             catch
                             {
-                                System.Windows.Forms.MessageBox.Show(
+                                if (System.Windows.Forms.MessageBox.Show(
                                              "创建数据库安装目录失败！",
                                               "安装提示",
                                               System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                               System.Windows.Forms.MessageBoxIcon.Hand,
                                               System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                              );
+                                              ) == System.Windows.Forms.DialogResult.Abort)
+                                    throw new InstallException("创建数据库安装目录失败！");
                             }
                         }
 
@@ -345,17 +361,22 @@ namespace ClassLibrary1
                     this.MSQL = "RESTORE DATABASE " + QuoteName(DataBaseName) + " FROM DISK = '" + QuoteLiteral(physicaldir + "data.bak") + "'" +
                         " " + " WITH MOVE '" + QuoteLiteral(DB_PDF_TEXT) + "' TO '" + QuoteLiteral(dbMDFFile) + "', " +
                         " MOVE '" + QuoteLiteral(DB_LDF_TEXT) + "' TO '" + QuoteLiteral(dbLDFFile) + "'";
-
+                    His = true;
+                }
+                catch (InstallException)
+                {
+                    throw;
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show(
+                    if (System.Windows.Forms.MessageBox.Show(
                                          "数据库安装文件有错误！",
                                           "安装提示",
                                           System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                           System.Windows.Forms.MessageBoxIcon.Hand,
                                           System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                          );
+                                          ) == System.Windows.Forms.DialogResult.Abort)
+                        throw new InstallException("数据库安装文件有错误！");
                 }
                 finally
                 {
@@ -373,16 +394,13 @@ namespace ClassLibrary1
                     if (sqlserver != null)
                         sqlserver.DisConnect();
                 }
-                // This is reached whenever the connection opened, even if building the statement
-                // failed inside the try.
-                His = true;
             }
             return His;
         }
 
         /// <summary>
         /// Opens the shared command's connection only if it is not already open. On failure it
-        /// shows a message and returns false instead of throwing.
+        /// shows a message and returns false, or throws if the user picks Abort.
         /// </summary>
         private bool ConnectDatabase()
         {
@@ -394,13 +412,14 @@ namespace ClassLibrary1
                 }
                 catch
                 {
-                    System.Windows.Forms.MessageBox.Show(
+                    if (System.Windows.Forms.MessageBox.Show(
                                          "无法连接数据库！",
                                           "Error",
                                           System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore,
                                           System.Windows.Forms.MessageBoxIcon.Hand,
                                           System.Windows.Forms.MessageBoxDefaultButton.Button1
-                                          );
+                                          ) == System.Windows.Forms.DialogResult.Abort)
+                        throw new InstallException("无法连接数据库！");
                     return false;
                 }
             }

@@ -80,10 +80,12 @@ namespace System.DirectoryServices
             this.host = host;
         }
 
-        // null when there is no such entry.
+        // Like the IIS provider, this throws COMException (path not found) when there is no such entry.
         public DirectoryEntry Find(string name, string schemaClassName)
         {
-            return Metabase.Find(Metabase.Load(), host, name) == null ? null : new DirectoryEntry(host, name);
+            if (Metabase.Find(Metabase.Load(), host, name) == null)
+                throw new Runtime.InteropServices.COMException("The system cannot find the path specified.", unchecked((int)0x80070003));
+            return new DirectoryEntry(host, name);
         }
 
         public DirectoryEntry Add(string name, string schemaClassName)
