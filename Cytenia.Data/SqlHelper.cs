@@ -186,7 +186,7 @@ namespace Cytenia.Data
 
             try
             {
-                retval = ExecuteReader(cmd, connection, (SqlTransaction)null, CommandType.Text, commandText, (SqlParameter[])null);
+                retval = ExecuteReader(cmd, connection, null, CommandType.Text, commandText, null);
             }
             catch (Exception e)
             {
@@ -217,7 +217,7 @@ namespace Cytenia.Data
 
             try
             {
-                retval = ExecuteReader(cmd, connection, (SqlTransaction)null, CommandType.StoredProcedure, commandText, commandParameters);
+                retval = ExecuteReader(cmd, connection, null, CommandType.StoredProcedure, commandText, commandParameters);
             }
             catch (Exception e)
             {
@@ -450,8 +450,7 @@ namespace Cytenia.Data
         /// </summary>
         public int ExecuteNonQuery(string commandText)
         {
-            int val = ExecuteNonQuery(commandText, null, CommandType.Text, null);
-            return val;
+            return ExecuteNonQuery(commandText, null, CommandType.Text, null);
         }
 
         /// <summary>
@@ -459,8 +458,7 @@ namespace Cytenia.Data
         /// </summary>
         public int ExecuteNonQuery(string commandText, string transName)
         {
-            int val = ExecuteNonQuery(commandText, transName, CommandType.Text, null);
-            return val;
+            return ExecuteNonQuery(commandText, transName, CommandType.Text, null);
         }
 
         /// <summary>
@@ -468,8 +466,7 @@ namespace Cytenia.Data
         /// </summary>
         public int ExecuteNonQuery(string commandText, SqlParameter[] commandParameters)
         {
-            int val = ExecuteNonQuery(commandText, null, CommandType.StoredProcedure, commandParameters);
-            return val;
+            return ExecuteNonQuery(commandText, null, CommandType.StoredProcedure, commandParameters);
         }
 
         /// <summary>
@@ -538,8 +535,7 @@ namespace Cytenia.Data
         /// </summary>
         public XmlReader ExecuteXmlReader(string commandText)
         {
-            XmlReader retval = ExecuteXmlReader(commandText, null, CommandType.Text, null);
-            return retval;
+            return ExecuteXmlReader(commandText, null, CommandType.Text, null);
         }
 
         /// <summary>
@@ -547,8 +543,7 @@ namespace Cytenia.Data
         /// </summary>
         public XmlReader ExecuteXmlReader(string commandText, string transName)
         {
-            XmlReader retval = ExecuteXmlReader(commandText, transName, CommandType.Text, null);
-            return retval;
+            return ExecuteXmlReader(commandText, transName, CommandType.Text, null);
         }
 
         /// <summary>
@@ -556,8 +551,7 @@ namespace Cytenia.Data
         /// </summary>
         public XmlReader ExecuteXmlReader(string commandText, SqlParameter[] commandParameters)
         {
-            XmlReader retval = ExecuteXmlReader(commandText, null, CommandType.StoredProcedure, commandParameters);
-            return retval;
+            return ExecuteXmlReader(commandText, null, CommandType.StoredProcedure, commandParameters);
         }
 
         /// <summary>
@@ -569,7 +563,7 @@ namespace Cytenia.Data
             SqlConnection cn = null;
             SqlCommand cmd = null;
             SqlTransaction transaction = null;
-            XmlReader reval = null;
+            XmlReader retval = null;
             try
             {
                 cn = new SqlConnection(mConnection);
@@ -579,7 +573,7 @@ namespace Cytenia.Data
                     transaction = cn.BeginTransaction(transName);
                 cmd = new SqlCommand();
 
-                reval = ExecuteXmlReader(cmd, cn, transaction, commandType, commandText, commandParameters);
+                retval = ExecuteXmlReader(cmd, cn, transaction, commandType, commandText, commandParameters);
 
 
                 if (transName != null)
@@ -613,7 +607,7 @@ namespace Cytenia.Data
                     cmd.Dispose();
                 }
             }
-            return reval;
+            return retval;
         }
         #endregion
 
