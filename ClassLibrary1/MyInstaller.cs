@@ -16,7 +16,7 @@ namespace ClassLibrary1
     public class MyInstaller : Installer
     {
         private string[] oValues = new string[2];
-        private string MSQL = "";
+        private string restoreSql = "";
         public static string VirDirSchemaName = "IIsWebVirtualDir";
         private string dbname;
         private string dbserver;
@@ -199,19 +199,19 @@ namespace ClassLibrary1
             bool re = false;
             // The file name is appended directly to targetdir, so targetdir is expected to end
             // with a path separator, for example "C:\site\" giving "C:\site\data.bak".
-            string sqlls = "RESTORE FILELISTONLY FROM DISK = '" + QuoteLiteral(targetdir + "data.bak") + "'";
+            string fileListSql = "RESTORE FILELISTONLY FROM DISK = '" + QuoteLiteral(targetdir + "data.bak") + "'";
             try
             {
-                // GetDbLogical fills MSQL with the RESTORE statement. Only its result decides
+                // GetDbLogical fills restoreSql with the RESTORE statement. Only its result decides
                 // whether the drop and restore run.
-                if (GetDbLogical(DBName, sqlls))
+                if (GetDbLogical(DBName, fileListSql))
                 {
                     // Any existing database with the same name is dropped first, so the restore
                     // always creates it fresh rather than overwriting it.
                     ExecuteSql("master", "USE MASTER IF EXISTS (SELECT NAME FROM SYSDATABASES WHERE NAME='"
                          + QuoteLiteral(DBName) + "') DROP DATABASE " + QuoteName(DBName));
 
-                    ExecuteSql("master", this.MSQL);
+                    ExecuteSql("master", this.restoreSql);
                     re = true;
                 }
             }
@@ -283,14 +283,14 @@ namespace ClassLibrary1
         }
 
         /// <summary>
-        /// Reads the logical file names from the backup and builds the RESTORE statement into MSQL,
-        /// placing the files in either the server's data folder or dbpath.
+        /// Reads the logical file names from the backup and builds the RESTORE statement into
+        /// restoreSql, placing the files in either the server's data folder or dbpath.
         /// </summary>
         private bool GetDbLogical(string DataBaseName, string sqlstring)
         {
             string dbMDFFile = "", dbLDFFile = "";
             SQLDMO.SQLServer sqlserver = null;
-            bool His = false;
+            bool built = false;
             int i = 0;
             SqlDataReader reader = null;
             Command = new SqlCommand(sqlstring, oConn);
@@ -352,16 +352,16 @@ namespace ClassLibrary1
                         i = i + 1;
                     }
 
-                    string DB_PDF_TEXT = oValues[0].ToString();
+                    string DB_MDF_TEXT = oValues[0].ToString();
 
                     string DB_LDF_TEXT = oValues[1].ToString();
 
                     // WITH MOVE relocates each logical file to the chosen .mdf and .ldf paths, so
                     // the restore does not need the folders recorded in the backup.
-                    this.MSQL = "RESTORE DATABASE " + QuoteName(DataBaseName) + " FROM DISK = '" + QuoteLiteral(physicaldir + "data.bak") + "'" +
-                        " " + " WITH MOVE '" + QuoteLiteral(DB_PDF_TEXT) + "' TO '" + QuoteLiteral(dbMDFFile) + "', " +
+                    this.restoreSql = "RESTORE DATABASE " + QuoteName(DataBaseName) + " FROM DISK = '" + QuoteLiteral(physicaldir + "data.bak") + "'" +
+                        " " + " WITH MOVE '" + QuoteLiteral(DB_MDF_TEXT) + "' TO '" + QuoteLiteral(dbMDFFile) + "', " +
                         " MOVE '" + QuoteLiteral(DB_LDF_TEXT) + "' TO '" + QuoteLiteral(dbLDFFile) + "'";
-                    His = true;
+                    built = true;
                 }
                 catch (InstallException)
                 {
@@ -395,7 +395,7 @@ namespace ClassLibrary1
                         sqlserver.DisConnect();
                 }
             }
-            return His;
+            return built;
         }
 
         /// <summary>
